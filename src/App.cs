@@ -143,7 +143,7 @@ public partial class App : Application
 
     public void ShowFloating(bool activate = true)
     {
-        floating!.ShowActivated = false;
+        floating!.ShowActivated = activate;
         floating.Show();
         floating.ClampAndSave();
     }
