@@ -145,6 +145,7 @@ public partial class App : Application
     {
         floating!.ShowActivated = activate;
         floating.Show();
+        if (activate) floating.Activate();
         floating.ClampAndSave();
     }
 
