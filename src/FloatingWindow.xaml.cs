@@ -56,13 +56,13 @@ public partial class FloatingWindow
         handle = new WindowInteropHelper(this).Handle;
         // -20 is the extended-style slot, and this adds the no-activate bit so the panel never
         // takes focus from the target window. Only 64-bit user32 exports the Ptr entry points.
-        if (Environment.Is64BitProcess) SetWindowLongPtr(handle, -20, new IntPtr(
-            GetWindowLongPtr(handle, -20).ToInt64() | 0x08000000));
+        if (Environment.Is64BitProcess) SetWindowLongPtr(handle, -20,
+            GetWindowLongPtr(handle, -20) | 0x08000000);
         else SetWindowLong32(handle, -20, GetWindowLong32(handle, -20) | 0x08000000);
         HwndSource.FromHwnd(handle)?.AddHook(WindowMessage);
         // SourceInitialized is emitted before WPF's initial Win32 size is
         // applied. Position the final layout after the first dispatch.
-        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)(() =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
         {
             if (GetWindowRect(handle, out var initial))
             {
@@ -86,17 +86,17 @@ public partial class FloatingWindow
             positioned = true;
             // This also repairs a remembered display topology and saves the final size.
             ClampAndSave();
-        }));
+        });
     }
     private static PixelRect[] Screens() => System.Windows.Forms.Screen.AllScreens.Select(s =>
         new PixelRect(s.WorkingArea.X, s.WorkingArea.Y, s.WorkingArea.Width, s.WorkingArea.Height)).ToArray();
     private nint WindowMessage(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
     {
         // Answering 3 lets the click reach the buttons while focus stays in the editor.
-        if (msg == 0x0021) { handled = true; return (nint)3; } // mouse activation
+        if (msg == 0x0021) { handled = true; return 3; } // mouse activation
         // On DPI or display changes, clamping waits until the dispatcher is idle so it reads the
         // rect after the change.
-        if (msg is 0x02E0 or 0x007E) Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, (Action)ClampAndSave);
+        if (msg is 0x02E0 or 0x007E) Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, ClampAndSave);
         return IntPtr.Zero;
     }
     /// <summary>

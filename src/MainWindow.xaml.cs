@@ -128,6 +128,6 @@ public partial class MainWindow : Window
         Revoke();
         // Without a tray, Quit is deferred until after this Closing handler returns.
         if (!Host.IsQuitting && Host.TrayActive) { e.Cancel = true; Hide(); }
-        else if (!Host.IsQuitting) { e.Cancel = true; Dispatcher.BeginInvoke((Action)Host.Quit); }
+        else if (!Host.IsQuitting) { e.Cancel = true; Dispatcher.BeginInvoke(Host.Quit); }
     }
 }
